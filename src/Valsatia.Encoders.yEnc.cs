@@ -295,6 +295,7 @@ namespace Valsatia.Encoders.yEnc
         private void CleanUp()
         {
             CloseFiles();
+            Initialize();
         }
         private void CloseFiles()
         {

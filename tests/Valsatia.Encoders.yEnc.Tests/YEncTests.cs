@@ -64,7 +64,7 @@ namespace Valsatia.Encoders.yEnc.Tests
         }
         private static void AssertFails(YEncExceptionType type, Action action)
         {
-            Assert.Equal(type, Assert.Throws<YEncException>(() => action()).Value);
+            Assert.Equal(type, Assert.Throws<YEncException>(action).Value);
         }
 
         [Fact]

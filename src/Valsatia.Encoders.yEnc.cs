@@ -13,8 +13,9 @@ namespace Valsatia.Encoders.yEnc
             m_InnerException = null;
         }
         public YEncException(YEncExceptionType type, Exception innerException)
-            : this(type)
+            : base(null, innerException)
         {
+            m_Type = type;
             m_InnerException = innerException;
         }
 
@@ -25,7 +26,7 @@ namespace Valsatia.Encoders.yEnc
                 return m_Type;
             }
         }
-        public string Message
+        public override string Message
         {
             get
             {
@@ -123,7 +124,10 @@ namespace Valsatia.Encoders.yEnc
             while (!m_FileEOF && strncmp(m_Buffer, m_LineStart, m_LineLength, "=ybegin") != 0)
                 ReadLine();
             if (m_FileEOF)
+            {
+                CloseFiles();
                 throw new YEncException(YEncExceptionType.CouldNotFindYEncHeader);
+            }
             // "name" is at the end of the ybegin definition so this
             // function should be called first, as well as "part".
             m_DestFileName = ParseForName();
@@ -135,7 +139,7 @@ namespace Valsatia.Encoders.yEnc
             m_DestinationFile =
                 new FileInfo(Path.Combine(destinationDirectory.FullName, m_DestFileName));
             m_OriginalSize = (long)ParseForNumericParameter("size=");
-            int part = ParseForNumericParameter("part=");
+            int part = (int)ParseForNumericParameter("part=");
             if (part != -1)
             {
                 m_DestPartNumber = part;
@@ -146,8 +150,8 @@ namespace Valsatia.Encoders.yEnc
         public void DecodeFinish()
         {
             CRC32 crc32 = null;
-            int offset = 0;
-            int end = 0;
+            long offset = 0;
+            long end = 0;
             byte[] outBuffer = new byte[BUFFER_SIZE];
 
             if (!m_DecodeStarted)
@@ -165,7 +169,10 @@ namespace Valsatia.Encoders.yEnc
                 while (!m_FileEOF && strncmp(m_Buffer, m_LineStart, m_LineLength, "=ypart") != 0)
                     ReadLine();
                 if (m_FileEOF)
+                {
+                    CloseFiles();
                     throw new YEncException(YEncExceptionType.CouldNotFindMultiPartHeader);
+                }
                 offset = ParseForNumericParameter("begin=");
                 end = ParseForNumericParameter("end=");
                 m_DstFile.Position = offset - 1;
@@ -215,7 +222,7 @@ namespace Valsatia.Encoders.yEnc
             CloseFiles();
             if (!m_FileEOF && strncmp(m_Buffer, m_LineStart, m_LineLength, "=yend") == 0)
             {
-                int size = ParseForNumericParameter("size=");
+                long size = ParseForNumericParameter("size=");
                 if (m_Multipart)
                 {
                     if (end - offset + 1 != size)
@@ -429,13 +436,13 @@ namespace Valsatia.Encoders.yEnc
 
             return System.Text.Encoding.ASCII.GetString(m_Buffer, m_LineStart + start, lenParam);
         }
-        private int ParseForNumericParameter(string param)
+        private long ParseForNumericParameter(string param)
         {
             string paramValue = ParseForParameter(param);
             if (paramValue == null)
                 return -1;
             else
-                return Convert.ToInt32(paramValue);
+                return Convert.ToInt64(paramValue);
         }
 
         private int m_BufferLength;
@@ -965,6 +972,7 @@ namespace Valsatia.Encoders.yEnc
             }
             catch (Exception e)
             {
+                CloseFiles();
                 throw e;
             }
         }

@@ -161,11 +161,18 @@ namespace Valsatia.Encoders.yEnc.Tests
                 () => Decode(new YEncDecoder(), WriteText("b.yenc", SmallEncoded.Replace("*k", "*l"))));
             AssertFails(YEncExceptionType.FileSizeMismatch,
                 () => Decode(new YEncDecoder(), WriteText("c.yenc", SmallEncoded.Replace("=yend size=8", "=yend size=9"))));
+            YEncDecoder large = new YEncDecoder();		// the header of a file over 2 GB, cut short
+            AssertFails(YEncExceptionType.FileSizeMismatch,
+                () => Decode(large, WriteText("e.yenc", SmallEncoded.Replace("size=8", "size=3000000000"))));
+            Assert.Equal(3000000000L, large.OriginalSize);
             AssertFails(YEncExceptionType.CouldNotFindMultiPartHeader,
                 () => Decode(new YEncDecoder(), WriteText("d.yenc", SmallEncoded.Replace("=ybegin", "=ybegin part=1"))));
             AssertFails(YEncExceptionType.DecodingHasNotStarted, () => new YEncDecoder().DecodeFinish());
-            AssertFails(YEncExceptionType.CouldNotOpenSourceFile,
+            Exception e = Assert.Throws<YEncException>(
                 () => new YEncDecoder().DecodeStart(Path.Combine(m_Folder, "missing.yenc"), Out));
+            Assert.Equal(YEncExceptionType.CouldNotOpenSourceFile, ((YEncException)e).Value);
+            Assert.Equal("Could not open source file.", e.Message);		// read as the base type
+            Assert.IsType<FileNotFoundException>(e.InnerException);
         }
 
         [Fact]

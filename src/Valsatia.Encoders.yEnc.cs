@@ -80,7 +80,7 @@ namespace Valsatia.Encoders.yEnc
         public YEncDecoder()
         {
             Initialize();
-            m_Buffer = new byte[32768];			// 1 line input buffer
+            m_Buffer = new byte[BUFFER_SIZE];			// 1 line input buffer
 
             // Demo version stuff...
             if (!DLLGlobal.CheckDemo())
@@ -352,7 +352,7 @@ namespace Valsatia.Encoders.yEnc
                 m_BufferLength = 0;
 
             m_BufferPosition = 0;
-            nBytesToRead = YEncDecoder.BUFFER_SIZE - m_BufferLength;
+            nBytesToRead = BUFFER_SIZE - m_BufferLength;
             nBytesToRead = m_SrcFile.Read(m_Buffer, m_BufferLength, nBytesToRead);
             if (nBytesToRead == 0)
                 m_FileEOF = true;
@@ -791,7 +791,7 @@ namespace Valsatia.Encoders.yEnc
             int readCount;
             int outBufferIndex = 0;
             int lineLength = 0;
-            byte[] outbuffer = new byte[8192 + 100];	// 8KB for buffer, 100B for escaping + trailers
+            byte[] outbuffer = new byte[BUFFER_SIZE + 100];	// 8KB for buffer, 100B for escaping + trailers
             byte[] buffer = new byte[BUFFER_SIZE];
             byte o;
             int partSize;
@@ -883,8 +883,8 @@ namespace Valsatia.Encoders.yEnc
             int readCount;
             int outBufferIndex = 0;
             int lineLength = 0;
-            byte[] buffer = new byte[8192];
-            byte[] outbuffer = new byte[8192 + 100];	// 8KB for buffer, 100B for escaping + trailers
+            byte[] buffer = new byte[BUFFER_SIZE];
+            byte[] outbuffer = new byte[BUFFER_SIZE + 100];	// 8KB for buffer, 100B for escaping + trailers
             byte o;
             CRC32 crc32 = new CRC32();
 

@@ -138,7 +138,7 @@ namespace Valsatia.Encoders.yEnc
                 m_DestFileName = "UnknownFile.dat";
             m_DestinationFile =
                 new FileInfo(Path.Combine(destinationDirectory.FullName, m_DestFileName));
-            m_OriginalSize = (long)ParseForNumericParameter("size=");
+            m_OriginalSize = ParseForNumericParameter("size=");
             int part = (int)ParseForNumericParameter("part=");
             if (part != -1)
             {
@@ -637,14 +637,14 @@ namespace Valsatia.Encoders.yEnc
             // "=yend size="
             Encoding.ASCII.GetBytes("=yend size=").CopyTo(outBuffer, outIndex);
             outIndex += 11;
-            strBytes = Encoding.ASCII.GetBytes((partSize).ToString());
+            strBytes = Encoding.ASCII.GetBytes(partSize.ToString());
             strBytes.CopyTo(outBuffer, outIndex);
             outIndex += strBytes.Length;
             if (multiPart > 0)
             {
                 Encoding.ASCII.GetBytes(" part=").CopyTo(outBuffer, outIndex);
                 outIndex += 6;				// " part="
-                strBytes = Encoding.ASCII.GetBytes((multiPart).ToString());
+                strBytes = Encoding.ASCII.GetBytes(multiPart.ToString());
                 strBytes.CopyTo(outBuffer, outIndex);
                 outIndex += strBytes.Length;
                 Encoding.ASCII.GetBytes(" p").CopyTo(outBuffer, outIndex);
@@ -657,7 +657,7 @@ namespace Valsatia.Encoders.yEnc
             }
             Encoding.ASCII.GetBytes("crc32=").CopyTo(outBuffer, outIndex);
             outIndex += 6;				// "crc32="
-            string crcText = "00000000" + Convert.ToString((long)crc, 16);
+            string crcText = "00000000" + Convert.ToString(crc, 16);
             crcText = crcText.Substring(crcText.Length - 8, 8);
             Encoding.ASCII.GetBytes(crcText).CopyTo(outBuffer, outIndex);
             outIndex += 8;				// crc32
@@ -673,12 +673,12 @@ namespace Valsatia.Encoders.yEnc
             // "=ypart begin="
             Encoding.ASCII.GetBytes("=ypart begin=").CopyTo(outBuffer, outIndex);
             outIndex += 13;
-            strBytes = Encoding.ASCII.GetBytes((begin).ToString());
+            strBytes = Encoding.ASCII.GetBytes(begin.ToString());
             strBytes.CopyTo(outBuffer, outIndex);
             outIndex += strBytes.Length;
             Encoding.ASCII.GetBytes(" end=").CopyTo(outBuffer, outIndex);
             outIndex += 5;	// " end="
-            strBytes = Encoding.ASCII.GetBytes((end).ToString());
+            strBytes = Encoding.ASCII.GetBytes(end.ToString());
             strBytes.CopyTo(outBuffer, outIndex);
             outIndex += strBytes.Length;
 
@@ -698,18 +698,18 @@ namespace Valsatia.Encoders.yEnc
             {
                 Encoding.ASCII.GetBytes(" part=").CopyTo(outBuffer, outIndex);
                 outIndex += 6;	// " part="
-                strBytes = Encoding.ASCII.GetBytes((partNo).ToString());
+                strBytes = Encoding.ASCII.GetBytes(partNo.ToString());
                 strBytes.CopyTo(outBuffer, outIndex);
                 outIndex += strBytes.Length;
             }
             Encoding.ASCII.GetBytes(" line=").CopyTo(outBuffer, outIndex);
             outIndex += 6;	// " line="
-            strBytes = Encoding.ASCII.GetBytes((m_LineLength).ToString());
+            strBytes = Encoding.ASCII.GetBytes(m_LineLength.ToString());
             strBytes.CopyTo(outBuffer, outIndex);
             outIndex += strBytes.Length;
             Encoding.ASCII.GetBytes(" size=").CopyTo(outBuffer, outIndex);
             outIndex += 6;	// " size="
-            strBytes = Encoding.ASCII.GetBytes((m_SourceFileSize).ToString());
+            strBytes = Encoding.ASCII.GetBytes(m_SourceFileSize.ToString());
             strBytes.CopyTo(outBuffer, outIndex);
             outIndex += strBytes.Length;
             Encoding.ASCII.GetBytes(" name=").CopyTo(outBuffer, outIndex);

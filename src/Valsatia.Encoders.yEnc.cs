@@ -366,9 +366,7 @@ namespace Valsatia.Encoders.yEnc
         // Returns position of string in byte array, case sensitive. -1 if not found.
         private int strnstrn(byte[] A, int startA, int lenA, string b)
         {
-            byte[] B;
-
-            B = Encoding.ASCII.GetBytes(b);
+            byte[] B = Encoding.ASCII.GetBytes(b);
             int lenB = B.Length;
             for (int iA = 0; iA <= (lenA - lenB); iA++)
             {
@@ -390,7 +388,7 @@ namespace Valsatia.Encoders.yEnc
             if (lenA < b.Length) // for safety's sake
                 return 1;
 
-            String temp = System.Text.Encoding.ASCII.GetString(A, startA, lenA);
+            String temp = Encoding.ASCII.GetString(A, startA, lenA);
             if (!temp.StartsWith(b))
                 return 1;
             else
@@ -409,7 +407,7 @@ namespace Valsatia.Encoders.yEnc
             nameLength = m_LineLength - newStart + 1;
 
             if (nameLength > 0)
-                return System.Text.Encoding.ASCII.GetString(m_Buffer, m_LineStart + newStart, nameLength).Trim();
+                return Encoding.ASCII.GetString(m_Buffer, m_LineStart + newStart, nameLength).Trim();
             else
                 return null;
         }
@@ -434,7 +432,7 @@ namespace Valsatia.Encoders.yEnc
             if (lenParam <= 0)
                 return null;
 
-            return System.Text.Encoding.ASCII.GetString(m_Buffer, m_LineStart + start, lenParam);
+            return Encoding.ASCII.GetString(m_Buffer, m_LineStart + start, lenParam);
         }
         private long ParseForNumericParameter(string param)
         {
@@ -995,7 +993,7 @@ namespace Valsatia.Encoders.yEnc
             crc32Result = 0xFFFFFFFF;
             uint dwPolynomial = 0xEDB88320;
             uint i, j;
-            this.crc32Table = new uint[256];
+            crc32Table = new uint[256];
 
             uint dwCrc;
             for (i = 0; i < 256; i++)
@@ -1014,7 +1012,7 @@ namespace Valsatia.Encoders.yEnc
         public void Update(byte[] buffer, int count)
         {
             for (int i = 0; i < count; i++)
-                this.crc32Result = ((this.crc32Result) >> 8) ^ this.crc32Table[buffer[i] ^ ((this.crc32Result) & 0x000000FF)];
+                crc32Result = (crc32Result >> 8) ^ crc32Table[buffer[i] ^ (crc32Result & 0x000000FF)];
         }
         public uint Result
         {
@@ -1025,17 +1023,13 @@ namespace Valsatia.Encoders.yEnc
         }
         public uint GetCrc32(Stream stream)
         {
-            byte[] buf;
-            int read;
             byte[] buffer = new byte[BUFFER_SIZE];
-            buf = buffer;
-            int buffer_size = BUFFER_SIZE;
-            read = stream.Read(buf, 0, buffer_size);
+            int read = stream.Read(buffer, 0, BUFFER_SIZE);
             while (read > 0)
             {
                 for (int i = 0; i < read; i++)
-                    this.crc32Result = ((this.crc32Result) >> 8) ^ this.crc32Table[(buf[i]) ^ ((this.crc32Result) & 0x000000FF)];
-                read = stream.Read(buf, 0, buffer_size);
+                    crc32Result = (crc32Result >> 8) ^ crc32Table[buffer[i] ^ (crc32Result & 0x000000FF)];
+                read = stream.Read(buffer, 0, BUFFER_SIZE);
             }
             return ~crc32Result;
         }

@@ -339,8 +339,7 @@ namespace Valsatia.Encoders.yEnc
                     1024);
                 m_BufferLength = 1024;
             }
-            else
-                if (m_BufferPosition < m_BufferLength && m_BufferPosition != 0)
+            else if (m_BufferPosition < m_BufferLength && m_BufferPosition != 0)
             {
                 m_BufferLength = m_BufferLength - m_BufferPosition;
                 Array.Copy(

@@ -1026,8 +1026,7 @@ namespace Valsatia.Encoders.yEnc
             int read = stream.Read(buffer, 0, BUFFER_SIZE);
             while (read > 0)
             {
-                for (int i = 0; i < read; i++)
-                    crc32Result = (crc32Result >> 8) ^ crc32Table[buffer[i] ^ (crc32Result & 0x000000FF)];
+                Update(buffer, read);
                 read = stream.Read(buffer, 0, BUFFER_SIZE);
             }
             return ~crc32Result;
